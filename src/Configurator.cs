@@ -279,9 +279,9 @@ internal sealed class Configurator
             {
                 foreach (var u in userConfigs)
                 {
-                    // User configs are written without the IP whitelist restriction; only the
-                    // service config at ApplyAll gets it.
-                    RustDeskConfigFile.Apply(u, restrictIpWhitelist: false, out bool ch);
+                    // User configs are only updated, never created; only the service config at
+                    // ApplyAll may be created.
+                    RustDeskConfigFile.Apply(u, createIfMissing: false, out bool ch);
                     Log.Info($"    User config {(ch ? "updated" : "unchanged")}: {u}");
                 }
             }
@@ -505,7 +505,7 @@ internal sealed class Configurator
     /// </summary>
     private void ApplyAll(string serviceConfig, List<string> userConfigs)
     {
-        bool svcCreated = RustDeskConfigFile.Apply(serviceConfig, restrictIpWhitelist: true, out bool svcChanged);
+        bool svcCreated = RustDeskConfigFile.Apply(serviceConfig, createIfMissing: true, out bool svcChanged);
         if (svcCreated)
         {
             // Recorded only when a backup exists; on a restore, the backup then knows this file
@@ -515,7 +515,7 @@ internal sealed class Configurator
         Log.Info($"    Service config: {(svcCreated ? "created" : svcChanged ? "updated" : "unchanged")}");
         foreach (var u in userConfigs)
         {
-            RustDeskConfigFile.Apply(u, restrictIpWhitelist: false, out bool ch);
+            RustDeskConfigFile.Apply(u, createIfMissing: false, out bool ch);
             Log.Info($"    User config {(ch ? "updated" : "unchanged")}: {u}");
         }
     }
