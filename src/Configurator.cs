@@ -29,12 +29,12 @@ internal sealed class Configurator
     /// Used both as the target of the advisory TCP checks in Finish and as the ID and relay server
     /// shown in the closing summary.
     /// </summary>
-    private const string ServerHost = "remote.example";
+    private const string ServerHost = ProductInfo.IdServer;
     /// <summary>
     /// Only the first six characters of this value reach the closing summary; an empty value would
     /// print keyless mode instead.
     /// </summary>
-    private const string ServerKey = "YOUR-SERVER-KEY";
+    private const string ServerKey = ProductInfo.PublicKey;
 
     private readonly ConfigureOptions _o;
     /// <summary>

@@ -20,11 +20,11 @@ internal static class RustDeskConfigFile
     /// </summary>
     public static readonly (string Key, string? Value)[] EltevexOptions =
     [
-        ("custom-rendezvous-server", "support.remote-help.example"),
-        ("relay-server", "support.remote-help.example"),
-        ("api-server", string.Empty),
-        ("key", "<RUSTDESK_SERVER_PUBLIC_KEY>"),
-        ("approve-mode", "click"),
+        ("custom-rendezvous-server", ProductInfo.IdServer),
+        ("relay-server", ProductInfo.RelayServer),
+        ("api-server", ProductInfo.ApiServer),
+        ("key", ProductInfo.PublicKey),
+        ("approve-mode", ProductInfo.ApproveMode),
     ];
 
     /// <summary>
