@@ -1,0 +1,119 @@
+using Xunit;
+
+namespace ELTEVEX.RemoteSupport.Tests;
+
+/// <summary>Each job from the program's start, on a new stand-in machine.</summary>
+public class JobTests
+{
+    [Fact]
+    public void J1_InstallsClientRegistersServiceAndWritesConfig()
+    {
+        using var pc = new StandInMachine();
+        Assert.Equal(0, pc.Configure());
+
+        Assert.True(File.Exists(pc.ClientExe));
+        Assert.EndsWith("--service", File.ReadAllText(Path.Combine(pc.ServiceKey, "ImagePath")));
+        Assert.Equal("2", File.ReadAllText(Path.Combine(pc.ServiceKey, "Start")));
+        Assert.True(RustDeskConfigFile.TryGetOption(pc.ServiceConfig, "custom-rendezvous-server", out var id) && id == ProductInfo.IdServer);
+        Assert.True(RustDeskConfigFile.TryGetOption(pc.ServiceConfig, "relay-server", out var relay) && relay == ProductInfo.RelayServer);
+        Assert.True(RustDeskConfigFile.TryGetOption(pc.ServiceConfig, "key", out var key) && key == ProductInfo.PublicKey);
+        Assert.True(RustDeskConfigFile.TryGetOption(pc.ServiceConfig, "approve-mode", out var mode) && mode == ProductInfo.ApproveMode);
+        Assert.Equal(File.ReadAllText(Path.Combine(pc.Root, "rustdesk-id")).Trim(), pc.State(ProductInfo.RegSupportId));
+        Assert.Equal("confirmed", pc.State(ProductInfo.RegRegistrationState));
+        Assert.Equal("0", pc.State(ProductInfo.RegLastExitCode));
+    }
+
+    [Fact]
+    public void J2_AlreadyCorrectMachineIsLeftAlone()
+    {
+        using var pc = new StandInMachine();
+        Assert.Equal(0, pc.Configure());
+        string config = File.ReadAllText(pc.ServiceConfig);
+        var written = File.GetLastWriteTimeUtc(pc.ServiceConfig);
+        string run = File.ReadAllText(pc.ServiceRun);
+
+        Assert.Equal(0, pc.Configure());
+        Assert.Equal(config, File.ReadAllText(pc.ServiceConfig));
+        Assert.Equal(written, File.GetLastWriteTimeUtc(pc.ServiceConfig));
+        Assert.Equal(run, File.ReadAllText(pc.ServiceRun));
+    }
+
+    [Fact]
+    public void J3_OnlyDriftedUserConfigIsRewrittenWithoutRestart()
+    {
+        using var pc = new StandInMachine();
+        Assert.Equal(0, pc.Configure());
+        Directory.CreateDirectory(Path.GetDirectoryName(pc.UserConfig)!);
+        File.WriteAllText(pc.UserConfig, "[options]\ncustom-rendezvous-server = 'old.example'\n");
+        string run = File.ReadAllText(pc.ServiceRun);
+
+        Assert.Equal(0, pc.Configure());
+        Assert.True(RustDeskConfigFile.Verify(pc.UserConfig).Ok);
+        Assert.Equal(run, File.ReadAllText(pc.ServiceRun));
+    }
+
+    [Fact]
+    public void J5_WriteFailureRollsBackWithNine()
+    {
+        using var pc = new StandInMachine();
+        // A folder where the write's temporary file must go makes the write fail after the stop.
+        Directory.CreateDirectory(pc.ServiceConfig + ".eltevex-tmp");
+
+        Assert.Equal(9, pc.Configure());
+        Assert.Equal("[options]\n", File.ReadAllText(pc.ServiceConfig));
+        Assert.Contains("ROLLED BACK: write failed", StandInMachine.NewestManifest());
+    }
+
+    [Fact]
+    public void J5_DriftAfterRestartRollsBackWithTen()
+    {
+        using var pc = new StandInMachine();
+        File.WriteAllText(Path.Combine(pc.Root, "drift"), "");
+
+        Assert.Equal(10, pc.Configure());
+        Assert.False(RustDeskConfigFile.Verify(pc.ServiceConfig).Ok);
+        Assert.Contains("ROLLED BACK: configuration did not persist", StandInMachine.NewestManifest());
+    }
+
+    [Fact]
+    public void J6_InstallAndServiceRefusals()
+    {
+        using var pc = new StandInMachine();
+        Assert.Equal(11, pc.Configure("--no-install-client"));
+        Assert.Equal(3, Program.Main(["configure", "--unattended", "--assets-dir", pc.Root]));
+
+        string altered = Path.Combine(pc.Root, "rustdesk-1.4.9-x86_64.exe");
+        File.Copy(Path.Combine(StandInMachine.Assets, "rustdesk-1.4.9-x86_64.exe"), altered);
+        File.AppendAllText(altered, "#\n");
+        Assert.Equal(4, Program.Main(["configure", "--unattended", "--assets-dir", pc.Root]));
+        Assert.False(File.Exists(pc.ClientExe));
+
+        pc.InstallClient();
+        File.WriteAllText(Path.Combine(pc.ServiceKey, "ImagePath"), $"\"{pc.ClientExe}\" --import-config \"x.toml\"");
+        Assert.Equal(6, pc.Configure("--no-service-install"));
+    }
+
+    [Fact]
+    public void J9_ShowIdPrintsLiveIdThenCachedOne()
+    {
+        using var pc = new StandInMachine();
+        pc.InstallClient();
+        var output = new StringWriter();
+        var console = Console.Out;
+        Console.SetOut(output);
+        try
+        {
+            Assert.Equal(0, Program.Main(["show-id"]));
+            File.Delete(pc.ClientExe);
+            Assert.Equal(0, Program.Main([]));
+        }
+        finally
+        {
+            Console.SetOut(console);
+        }
+
+        string id = File.ReadAllText(Path.Combine(pc.Root, "rustdesk-id")).Trim();
+        string expected = $"Support ID: {id[..3]} {id[3..6]} {id[6..]}\n{ProductInfo.DefaultSupportContact}\n";
+        Assert.Equal(expected + expected, output.ToString());
+    }
+}
