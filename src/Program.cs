@@ -17,19 +17,16 @@ internal static class Program
 
     public static int Main(string[] args)
     {
-        string mode = args.Length == 0 ? "show-id" : args[0];
-        var options = mode switch
+        if (args is [] or ["show-id"])
         {
-            "configure" => ParseOptions(args[1..]),
-            "show-id" when args.Length <= 1 => new ConfigureOptions(),
-            _ => null,
-        };
-        if (options == null)
-        {
-            Console.Error.WriteLine(Usage);
-            return (int)ExitCode.InvalidArguments;
+            return ShowId();
         }
-        return mode == "configure" ? Configure(options, args) : ShowId();
+        if (args[0] == "configure" && ParseOptions(args[1..]) is { } options)
+        {
+            return Configure(options, args);
+        }
+        Console.Error.WriteLine(Usage);
+        return (int)ExitCode.InvalidArguments;
     }
 
     /// <summary>Null when an option is unknown or --assets-dir has no folder.</summary>

@@ -16,6 +16,7 @@ internal static class RegistrationCheck
     public const string IdChangedMarker = "UUID_MISMATCH";
 
     private static readonly TimeSpan PollInterval = TimeSpan.FromSeconds(2);
+    private static readonly Result NoLog = new("unknown", "no service log to read", false);
 
     public sealed record Result(string State, string Detail, bool IdChanged);
 
@@ -28,7 +29,7 @@ internal static class RegistrationCheck
             {
                 if (log == null)
                 {
-                    return new Result("unknown", "no service log to read", false);
+                    return NoLog;
                 }
                 string text = ReadFrom(log, 0);
                 return Judge(text) ?? new Result("unknown", $"{log.Name} holds no registration line", IdChanged(text));
@@ -59,7 +60,7 @@ internal static class RegistrationCheck
                 Thread.Sleep(PollInterval);
             }
             return log == null
-                ? new Result("unknown", "no service log to read", false)
+                ? NoLog
                 : new Result("unconfirmed", $"no registration logged within {timeout.TotalSeconds:0}s of the restart", IdChanged(seen));
         }
         catch (Exception ex)
