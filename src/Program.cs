@@ -44,7 +44,9 @@ internal static class Program
                 case "--from-installer": o.FromInstaller = true; break;
                 case "--allow-client-replace": o.AllowClientReplace = true; break;
                 case "--assets-dir" when i + 1 < args.Length && !args[i + 1].StartsWith("--", StringComparison.Ordinal):
-                    o.AssetsDirectory = args[++i];
+                    // Made absolute here: the elevated copy runs in the program's folder. Without a
+                    // trailing separator, a quoted folder ends with no backslash before its quote.
+                    o.AssetsDirectory = Path.TrimEndingDirectorySeparator(Path.GetFullPath(args[++i], Environment.CurrentDirectory));
                     break;
                 default: return null;
             }

@@ -16,4 +16,12 @@ public class ProgramTests
     {
         Assert.Equal((int)ExitCode.InvalidArguments, Program.Main(args));
     }
+
+    [Fact]
+    public void RelativeAssetsFolderIsMadeAbsoluteForTheElevatedCopy()
+    {
+        // The elevated copy starts in the program's folder, so it must be handed an absolute path.
+        var options = Program.ParseOptions(["--assets-dir", "assets/"]);
+        Assert.Equal(Path.Combine(Environment.CurrentDirectory, "assets"), options?.AssetsDirectory);
+    }
 }
