@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using Xunit;
 
 namespace ELTEVEX.RemoteSupport.Tests;
@@ -50,6 +51,55 @@ public class JobTests
         Assert.Equal(0, pc.Configure());
         Assert.True(RustDeskConfigFile.Verify(pc.UserConfig).Ok);
         Assert.Equal(run, File.ReadAllText(pc.ServiceRun));
+    }
+
+    [Fact]
+    public void J4_LikelySessionRefusesTheRestartUnlessForced()
+    {
+        using var pc = new StandInMachine();
+        Assert.Equal(0, pc.Configure());
+        string drifted = File.ReadAllText(pc.ServiceConfig).Replace($"'{ProductInfo.IdServer}'", "'old.example'");
+        File.WriteAllText(pc.ServiceConfig, drifted);
+        string run = File.ReadAllText(pc.ServiceRun);
+
+        Assert.Equal(8, ConfigureInSession(pc));
+        Assert.Equal(drifted, File.ReadAllText(pc.ServiceConfig));
+        Assert.Equal(run, File.ReadAllText(pc.ServiceRun));
+
+        Assert.Equal(0, ConfigureInSession(pc, "--force"));
+        Assert.True(RustDeskConfigFile.Verify(pc.ServiceConfig).Ok);
+    }
+
+    /// <summary>
+    /// Runs the program through stubs/run in a network namespace of its own, while a process named
+    /// rustdesk holds a connection to 10.66.0.1, a peer that exists only in that namespace.
+    /// </summary>
+    private static int ConfigureInSession(StandInMachine pc, params string[] options)
+    {
+        const string session = """
+            ip link set lo up && ip addr add 10.66.0.1/32 dev lo || exit 99
+            exec 4< <(python3 -c '
+            import socket, time
+            open("/proc/self/comm", "w").write("rustdesk")
+            server = socket.create_server(("10.66.0.1", 21117))
+            client = socket.create_connection(("10.66.0.1", 21117))
+            peer = server.accept()
+            print("connected", flush=True)
+            time.sleep(60)')
+            read -r _ <&4
+            "$@"; code=$?
+            kill $!
+            exit $code
+            """;
+        var start = new ProcessStartInfo("unshare");
+        foreach (var argument in (string[])["-n", "bash", "-c", session, "session", Path.Combine(StandInMachine.Stubs, "run"),
+                     pc.Root, "configure", "--unattended", "--assets-dir", StandInMachine.Assets, .. options])
+        {
+            start.ArgumentList.Add(argument);
+        }
+        using var process = Process.Start(start)!;
+        process.WaitForExit();
+        return process.ExitCode;
     }
 
     [Fact]
