@@ -144,6 +144,35 @@ public class JobTests
     }
 
     [Fact]
+    public void J7_NonAdministratorIsRefusedUnattendedAndOtherwiseRelaunched()
+    {
+        using var pc = new StandInMachine();
+        // The program, copied where the unprivileged user can reach it wherever the tests were built.
+        foreach (var name in (string[])["ELTEVEX.RemoteSupport", "ELTEVEX.RemoteSupport.dll", "ELTEVEX.RemoteSupport.runtimeconfig.json"])
+        {
+            File.Copy(Path.Combine(AppContext.BaseDirectory, name), Path.Combine(pc.Root, name));
+        }
+        File.SetUnixFileMode(pc.Root, (UnixFileMode)0b111_101_101);
+
+        Assert.Equal(2, ConfigureAsNobody(pc, "--unattended"));
+        // The elevated relaunch cannot be had here, which the relaunch reports as 13.
+        Assert.Equal(13, ConfigureAsNobody(pc));
+    }
+
+    private static int ConfigureAsNobody(StandInMachine pc, params string[] options)
+    {
+        var start = new ProcessStartInfo("runuser") { WorkingDirectory = pc.Root, RedirectStandardOutput = true };
+        foreach (var argument in (string[])["-u", "nobody", "--", Path.Combine(pc.Root, "ELTEVEX.RemoteSupport"), "configure", .. options])
+        {
+            start.ArgumentList.Add(argument);
+        }
+        using var process = Process.Start(start)!;
+        process.StandardOutput.ReadToEnd();
+        process.WaitForExit();
+        return process.ExitCode;
+    }
+
+    [Fact]
     public void J9_ShowIdPrintsLiveIdThenCachedOne()
     {
         using var pc = new StandInMachine();
