@@ -91,13 +91,14 @@ public class JobTests
             kill $!
             exit $code
             """;
-        var start = new ProcessStartInfo("unshare");
-        foreach (var argument in (string[])["-n", "bash", "-c", session, "session", Path.Combine(StandInMachine.Stubs, "run"),
-                     pc.Root, "configure", "--unattended", "--assets-dir", StandInMachine.Assets, .. options])
-        {
-            start.ArgumentList.Add(argument);
-        }
-        using var process = Process.Start(start)!;
+        return ExitCodeOf("unshare", ["-n", "bash", "-c", session, "session", Path.Combine(StandInMachine.Stubs, "run"),
+            pc.Root, "configure", "--unattended", "--assets-dir", StandInMachine.Assets, .. options]);
+    }
+
+    /// <summary>Runs a program in the test's current directory and environment.</summary>
+    private static int ExitCodeOf(string file, string[] arguments)
+    {
+        using var process = Process.Start(file, arguments);
         process.WaitForExit();
         return process.ExitCode;
     }
@@ -159,18 +160,8 @@ public class JobTests
         Assert.Equal(13, ConfigureAsNobody(pc));
     }
 
-    private static int ConfigureAsNobody(StandInMachine pc, params string[] options)
-    {
-        var start = new ProcessStartInfo("runuser") { WorkingDirectory = pc.Root, RedirectStandardOutput = true };
-        foreach (var argument in (string[])["-u", "nobody", "--", Path.Combine(pc.Root, "ELTEVEX.RemoteSupport"), "configure", .. options])
-        {
-            start.ArgumentList.Add(argument);
-        }
-        using var process = Process.Start(start)!;
-        process.StandardOutput.ReadToEnd();
-        process.WaitForExit();
-        return process.ExitCode;
-    }
+    private static int ConfigureAsNobody(StandInMachine pc, params string[] options) =>
+        ExitCodeOf("runuser", ["-u", "nobody", "--", Path.Combine(pc.Root, "ELTEVEX.RemoteSupport"), "configure", .. options]);
 
     [Fact]
     public void J9_ShowIdPrintsLiveIdThenCachedOne()
