@@ -14,7 +14,7 @@ internal static class AssetVerifier
         {
             foreach (var attr in Assembly.GetExecutingAssembly().GetCustomAttributes<AssemblyMetadataAttribute>())
             {
-                if (attr.Key == "ApprovedRustDeskSha256" && !string.IsNullOrWhiteSpace(attr.Value))
+                if (attr.Key == ProductInfo.ApprovedAssetHashMetadataKey && !string.IsNullOrWhiteSpace(attr.Value))
                 {
                     return attr.Value.Trim().ToLowerInvariant();
                 }
@@ -55,7 +55,7 @@ internal static class AssetVerifier
                 continue;
             }
 
-            var path = Path.Combine(dir, "rustdesk-1.4.9-x86_64.exe");
+            var path = Path.Combine(dir, ProductInfo.RustDeskAssetFileName);
             if (File.Exists(path))
             {
                 return path;

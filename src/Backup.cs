@@ -63,7 +63,7 @@ internal sealed class Backup
         try
         {
             var sb = new StringBuilder();
-            sb.AppendLine("ELTEVEX Remote Support 3.0.0-rc4 backup manifest");
+            sb.AppendLine($"{ProductInfo.ProductName} {ProductInfo.Version} backup manifest");
             sb.AppendLine($"UTC: {DateTime.UtcNow:O}");
             sb.AppendLine(note);
             sb.AppendLine();

@@ -87,7 +87,7 @@ internal sealed class Configurator
         string version = RustDeskLocator.GetFileVersion(rustDeskExe);
         Log.Info($"[2] RustDesk client: {rustDeskExe}");
         Log.Info($"    RustDesk version: {version} (tested baseline 1.4.9)");
-        if (!version.StartsWith("1.4.9", StringComparison.Ordinal))
+        if (!version.StartsWith(ProductInfo.BaselineRustDeskVersion, StringComparison.Ordinal))
         {
             Log.Warn("    Version differs from the tested baseline. Behaviour is not validated for this version.");
         }
@@ -135,7 +135,7 @@ internal sealed class Configurator
             {
                 // The supported repair is the approved RustDesk installer, so attempt it
                 // when permitted.
-                bool isApproved = version.StartsWith("1.4.9", StringComparison.Ordinal);
+                bool isApproved = version.StartsWith(ProductInfo.BaselineRustDeskVersion, StringComparison.Ordinal);
                 // Repair runs only for a baseline version, or for any version when client
                 // replacement was allowed. Otherwise control drops to the error below with the
                 // uninstall guidance.
@@ -439,7 +439,7 @@ internal sealed class Configurator
         string? asset = AssetVerifier.FindAsset(_o.AssetsDirectory);
         if (asset == null)
         {
-            Log.Error("    Approved installer asset 'rustdesk-1.4.9-x86_64.exe' not found.");
+            Log.Error($"    Approved installer asset '{ProductInfo.RustDeskAssetFileName}' not found.");
             return ExitCode.RustDeskAssetMissing;
         }
 
@@ -489,7 +489,7 @@ internal sealed class Configurator
                 Log.Info($"    RustDesk present: {exe} (version {RustDeskLocator.GetFileVersion(exe)})");
                 // This registry marker is written only when this tool ran the installer and the
                 // client then appeared.
-                MachineState.Write("RustDeskInstalledByEltevex", "1");
+                MachineState.Write(ProductInfo.RegRustDeskInstalledByEltevex, "1");
                 Log.Info("    Recorded that ELTEVEX Remote Support installed RustDesk (uninstall will remove it).");
                 return ExitCode.Success;
             }
@@ -648,9 +648,9 @@ internal sealed class Configurator
             Thread.Sleep(TimeSpan.FromSeconds(5));
         }
 
-        MachineState.Write("RegistrationState", reg.State);
-        MachineState.Write("RegistrationDetail", ProcessRunner.Truncate(reg.Detail, 400));
-        MachineState.Write("RegistrationUtc", DateTime.UtcNow.ToString("O"));
+        MachineState.Write(ProductInfo.RegRegistrationState, reg.State);
+        MachineState.Write(ProductInfo.RegRegistrationDetail, ProcessRunner.Truncate(reg.Detail, 400));
+        MachineState.Write(ProductInfo.RegRegistrationUtc, DateTime.UtcNow.ToString("O"));
 
         // ---- 14. Support ID -----------------------------------------------------
         var idResult = SupportId.QueryLive(exe);
@@ -667,8 +667,8 @@ internal sealed class Configurator
         // ---- 15. Operational VERIFY (advisory) ----------------------------------
         Log.Info("[15] Operational checks (advisory):");
         // Reachability results are only logged and never affect the exit code.
-        CheckReachable(ServerHost, 21116);
-        CheckReachable(ServerHost, 21117);
+        CheckReachable(ServerHost, ProductInfo.HbbsTcpPort);
+        CheckReachable(ServerHost, ProductInfo.RelayTcpPort);
         ScanServiceLog();
 
         // ---- 16. Final service state --------------------------------------------
@@ -677,9 +677,9 @@ internal sealed class Configurator
                  + " / " + (finalFacts?.StartType.ToString() ?? "unknown"));
 
         // Written on every finishing run, including runs that changed nothing.
-        MachineState.Write("ConfiguredVersion", "3.0.0-rc4");
-        MachineState.Write("ConfiguredUtc", DateTime.UtcNow.ToString("O"));
-        MachineState.Write("InstallDir", AppContext.BaseDirectory);
+        MachineState.Write(ProductInfo.RegConfiguredVersion, ProductInfo.Version);
+        MachineState.Write(ProductInfo.RegConfiguredUtc, DateTime.UtcNow.ToString("O"));
+        MachineState.Write(ProductInfo.RegInstallDir, AppContext.BaseDirectory);
 
         Log.Plain("");
         Log.Plain("==========================================");

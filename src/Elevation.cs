@@ -45,11 +45,11 @@ internal static class Elevation
     /// </summary>
     public static int RelaunchElevatedAndWait(string arguments)
     {
-        // Returns 20 without starting anything when the process path is unavailable.
+        // Returns UnexpectedError without starting anything when the process path is unavailable.
         string? exe = Environment.ProcessPath;
         if (string.IsNullOrEmpty(exe))
         {
-            return 20;
+            return (int)ExitCode.UnexpectedError;
         }
         var startInfo = new System.Diagnostics.ProcessStartInfo(exe, arguments)
         {
@@ -61,10 +61,10 @@ internal static class Elevation
         {
             using var process = System.Diagnostics.Process.Start(startInfo);
             // With shell execute, Process.Start can return null instead of a process, which is
-            // also reported as 20.
+            // also reported as UnexpectedError.
             if (process == null)
             {
-                return 20;
+                return (int)ExitCode.UnexpectedError;
             }
             process.WaitForExit();
             return process.ExitCode;
@@ -72,11 +72,11 @@ internal static class Elevation
         catch (System.ComponentModel.Win32Exception ex) when (ex.NativeErrorCode == 1223)
         {
             // Elevation declined by the operator.
-            return 13;
+            return (int)ExitCode.ElevationDeclined;
         }
         catch (Exception)
         {
-            return 13;
+            return (int)ExitCode.ElevationDeclined;
         }
     }
 }

@@ -62,7 +62,7 @@ internal static class Log
             }
         }
 
-        Info($"ELTEVEX Remote Support 3.0.0-rc4 - mode: {mode}");
+        Info($"{ProductInfo.ProductName} {ProductInfo.Version} - mode: {mode}");
         Info($"UTC: {DateTime.UtcNow:yyyy-MM-dd HH:mm:ss}  Local: {DateTime.Now:yyyy-MM-dd HH:mm:ss} ({TimeZoneInfo.Local.Id})");
         Info($"Windows: {Environment.OSVersion.VersionString}  64-bit OS: {Environment.Is64BitOperatingSystem}  Process: {(Environment.Is64BitProcess ? "x64" : "x86")}");
         Info("Machine: " + Environment.MachineName);

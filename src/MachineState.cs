@@ -13,7 +13,7 @@ namespace ELTEVEX.RemoteSupport;
 /// </summary>
 internal static class MachineState
 {
-    private const string RegistryPath = "SOFTWARE\\ELTEVEX\\RemoteSupport";
+    private const string RegistryPath = ProductInfo.RegistryKeyPath;
 
     public static string? Read(string valueName)
     {
@@ -48,7 +48,7 @@ internal static class MachineState
     /// </summary>
     public static string SupportContact()
     {
-        string? s = Read("SupportContact");
-        return string.IsNullOrWhiteSpace(s) ? "Contact ELTEVEX IT Support and quote this ID." : s!;
+        string? s = Read(ProductInfo.RegSupportContact);
+        return string.IsNullOrWhiteSpace(s) ? ProductInfo.DefaultSupportContact : s;
     }
 }
