@@ -3,8 +3,6 @@
  * approval mode, ports, the bundled client version and file name, and the registry key and value
  * names used to persist machine state.
  */
-using System.Security.Cryptography;
-
 namespace ELTEVEX.RemoteSupport;
 
 /// <summary>

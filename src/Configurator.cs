@@ -443,7 +443,7 @@ internal sealed class Configurator
             return ExitCode.RustDeskAssetMissing;
         }
 
-        string expected = AssetVerifier.ApprovedSha256();
+        string? expected = AssetVerifier.ApprovedSha256();
         // An ill-formed embedded hash stops the install before the asset is even hashed.
         if (!AssetVerifier.LooksLikeSha256(expected))
         {
@@ -538,7 +538,7 @@ internal sealed class Configurator
             var parts = new List<string>();
             foreach (var (key, _) in RustDeskConfigFile.EltevexOptions)
             {
-                string val = RustDeskConfigFile.TryGetOption(path, key, out string current)
+                string val = RustDeskConfigFile.TryGetOption(path, key, out string? current)
                     ? (string.IsNullOrEmpty(current) ? "(empty)" : current)
                     : "(absent)";
                 parts.Add($"{key}={val}");

@@ -102,7 +102,6 @@ internal static class Log
 
     private static void Write(string? level, string message)
     {
-        string consoleText = level == null ? message : message;
         // File lines carry local time, while the file name uses UTC.
         string fileText = level == null ? message : $"{DateTime.Now:HH:mm:ss.fff} {level} {message}";
 
@@ -112,7 +111,7 @@ internal static class Log
             {
                 try
                 {
-                    Console.WriteLine(consoleText);
+                    Console.WriteLine(message);
                 }
                 catch
                 {

@@ -7,8 +7,6 @@
  * WaitForService, whose returned name is what the other methods take. Describe, IsRunning, Stop,
  * Start and EnsureAutomaticStart catch their own errors and return null or false.
  */
-using System.Diagnostics;
-using System.Security.Principal;
 using System.ServiceProcess;
 
 namespace ELTEVEX.RemoteSupport;

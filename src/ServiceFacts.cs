@@ -10,4 +10,4 @@ internal sealed record ServiceFacts(
     string DisplayName,
     ServiceControllerStatus Status,
     ServiceStartMode StartType,
-    string ImagePath);
+    string? ImagePath);

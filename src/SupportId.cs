@@ -5,7 +5,6 @@
  * reason in Detail. Format only reshapes an ID for display.
  */
 using System.Text.RegularExpressions;
-using Microsoft.Win32;
 
 namespace ELTEVEX.RemoteSupport;
 
