@@ -36,14 +36,14 @@ internal sealed class Configurator
     /// </summary>
     private const string ServerKey = ProductInfo.PublicKey;
 
-    private readonly ConfigureOptions _o;
+    private readonly ConfigureOptions _options;
     /// <summary>
     /// Stays null until a write path begins. It is created fresh either for the user-only path or
     /// just before the stop, so RollBack and Finish treat null as nothing backed up.
     /// </summary>
     private Backup? _backup;
 
-    public Configurator(ConfigureOptions options) => _o = options;
+    public Configurator(ConfigureOptions options) => _options = options;
 
     /// <summary>
     /// Returns the exit code of the first step that fails. The bracketed numbers in the log lines
@@ -60,9 +60,9 @@ internal sealed class Configurator
             return ExitCode.NotAdministrator;
         }
 
-        Log.Info($"    Options: force={_o.Force} unattended={_o.Unattended} noInstallClient={_o.NoInstallClient} " +
-                 $"noServiceInstall={_o.NoServiceInstall} allowClientReplace={_o.AllowClientReplace} " +
-                 $"fromInstaller={_o.FromInstaller} assetsDir={_o.AssetsDirectory ?? "(default)"}");
+        Log.Info($"    Options: force={_options.Force} unattended={_options.Unattended} noInstallClient={_options.NoInstallClient} " +
+                 $"noServiceInstall={_options.NoServiceInstall} allowClientReplace={_options.AllowClientReplace} " +
+                 $"fromInstaller={_options.FromInstaller} assetsDir={_options.AssetsDirectory ?? "(default)"}");
 
         // ---- 2. RustDesk client --------------------------------------------------
         string? rustDeskExe = RustDeskLocator.FindExecutable();
@@ -123,7 +123,7 @@ internal sealed class Configurator
         {
             Log.Warn("[3] RustDesk Windows service: NOT REGISTERED in its final form (rustdesk.exe exists without a usable service)");
             // With --no-service-install the run stops here, before any config is read or written.
-            if (_o.NoServiceInstall)
+            if (_options.NoServiceInstall)
             {
                 Log.Error("    --no-service-install specified; cannot continue without the service.");
                 return ExitCode.ServiceInstallFailure;
@@ -139,7 +139,7 @@ internal sealed class Configurator
                 // Repair runs only for a baseline version, or for any version when client
                 // replacement was allowed. Otherwise control drops to the error below with the
                 // uninstall guidance.
-                if (isApproved || _o.AllowClientReplace)
+                if (isApproved || _options.AllowClientReplace)
                 {
                     Log.Warn($"    --install-service did not register a service. Repairing with the approved RustDesk 1.4.9 installer{(isApproved ? "" : " (client replacement explicitly allowed)")}...");
                     // The repair goes through the same gates as a first install, so
@@ -162,7 +162,7 @@ internal sealed class Configurator
                     // The guidance depends on why repair was skipped: a non-baseline client
                     // without permission gets the two ways forward, otherwise the operator is
                     // pointed at the installer's own log.
-                    if (!isApproved && !_o.AllowClientReplace)
+                    if (!isApproved && !_options.AllowClientReplace)
                     {
                         Log.Error("    This RustDesk is not the approved 1.4.9 build, so it was NOT replaced automatically.");
                         Log.Error("    Options: (a) uninstall this RustDesk (Settings > Apps) and re-run - the approved version will be installed; or");
@@ -314,7 +314,7 @@ internal sealed class Configurator
         {
             Log.Warn("    A possible active remote-support session was detected on this PC.");
             Log.Warn("    Applying the service configuration requires a RustDesk service restart, which would end that session.");
-            if (!_o.Force)
+            if (!_options.Force)
             {
                 Log.Error("    REFUSED. No configuration was changed.");
                 Log.Error("    Re-run with --force only from a session you can afford to lose (local console, or a second independent access path).");
@@ -430,13 +430,13 @@ internal sealed class Configurator
     private ExitCode InstallRustDeskClient(out string? exe)
     {
         exe = null;
-        if (_o.NoInstallClient)
+        if (_options.NoInstallClient)
         {
             Log.Error("    RustDesk installation was not permitted (--no-install-client).");
             return ExitCode.RustDeskNotInstalled;
         }
 
-        string? asset = AssetVerifier.FindAsset(_o.AssetsDirectory);
+        string? asset = AssetVerifier.FindAsset(_options.AssetsDirectory);
         if (asset == null)
         {
             Log.Error($"    Approved installer asset '{ProductInfo.RustDeskAssetFileName}' not found.");

@@ -73,9 +73,9 @@ internal static class SessionProbe
                 // Ports from HbbsTcpPort-2 to HbbsTcpPort, that is 21114 to 21116, count as
                 // ID-server registration traffic. A client connection to port 21115 is ignored,
                 // while one to 21117 counts as a session.
-                var installServerPort = remotePort >= ProductInfo.HbbsTcpPort - 2 && remotePort <= ProductInfo.HbbsTcpPort;
+                var registrationPort = remotePort >= ProductInfo.HbbsTcpPort - 2 && remotePort <= ProductInfo.HbbsTcpPort;
 
-                if (pidsToWatch.Contains(c.OwningPid) && !loopback && !installServerPort)
+                if (pidsToWatch.Contains(c.OwningPid) && !loopback && !registrationPort)
                 {
                     return new ProbeResult(true,
                         $"rustdesk.exe (pid {c.OwningPid}) has an established connection " +
