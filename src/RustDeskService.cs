@@ -14,11 +14,10 @@ namespace ELTEVEX.RemoteSupport;
 /// <summary>
 /// Service-level operations: identification, status, start-type reconciliation, and staged waits.
 ///
-/// Deliberate omissions (per the brief, section 10):
+/// Deliberate omissions:
 ///   - No <c>sc.exe delete</c>, no <c>taskkill</c>, no <c>Stop-Process</c>, no registry surgery.
-///   - The existing <c>RustDesk</c> service is never removed. The brief leaves reinstallation as an
-///     open question; until that is answered, reconfiguration reuses the existing service and
-///     issues only a true service stop/start through the service controller.
+///   - The existing <c>RustDesk</c> service is never removed. Reconfiguration reuses the existing
+///     service and issues only a true service stop/start through the service controller.
 /// </summary>
 internal static class RustDeskService
 {
@@ -257,8 +256,8 @@ internal static class RustDeskService
 
     /// <summary>
     /// Polls until a service exists whose ImagePath points at <paramref name="exePath"/>,
-    /// returning its name or <c>null</c>. Tolerates the firewall-prompt stall described in
-    /// brief section 8.5.
+    /// returning its name or <c>null</c>. Tolerates a firewall prompt stalling
+    /// <c>--install-service</c>.
     /// </summary>
     public static string? WaitForService(string exePath, TimeSpan total)
     {

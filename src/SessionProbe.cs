@@ -11,7 +11,7 @@ using System.Net;
 namespace ELTEVEX.RemoteSupport;
 
 /// <summary>
-/// Best-effort read-only detection of an active remote session (brief section 12).
+/// Best-effort read-only detection of an active remote session.
 ///
 /// A rustdesk.exe process with an established connection to anything other than loopback
 /// or the ID server's registration ports, or any established connection to the support
