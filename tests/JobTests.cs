@@ -7,7 +7,7 @@ namespace ELTEVEX.RemoteSupport.Tests;
 public class JobTests
 {
     [Fact]
-    public void J1_InstallsClientRegistersServiceAndWritesConfig()
+    public void InstallsClientRegistersServiceAndWritesConfig()
     {
         using var pc = new StandInMachine();
         Assert.Equal(0, pc.Configure());
@@ -25,7 +25,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J2_AlreadyCorrectMachineIsLeftAlone()
+    public void AlreadyCorrectMachineIsLeftAlone()
     {
         using var pc = new StandInMachine();
         Assert.Equal(0, pc.Configure());
@@ -40,7 +40,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J3_OnlyDriftedUserConfigIsRewrittenWithoutRestart()
+    public void OnlyDriftedUserConfigIsRewrittenWithoutRestart()
     {
         using var pc = new StandInMachine();
         Assert.Equal(0, pc.Configure());
@@ -54,7 +54,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J4_LikelySessionRefusesTheRestartUnlessForced()
+    public void LikelySessionRefusesTheRestartUnlessForced()
     {
         using var pc = new StandInMachine();
         Assert.Equal(0, pc.Configure());
@@ -104,7 +104,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J5_WriteFailureRollsBackWithNine()
+    public void WriteFailureRollsBackWithNine()
     {
         using var pc = new StandInMachine();
         // A folder where the write's temporary file must go makes the write fail after the stop.
@@ -116,7 +116,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J5_DriftAfterRestartRollsBackWithTen()
+    public void DriftAfterRestartRollsBackWithTen()
     {
         using var pc = new StandInMachine();
         File.WriteAllText(Path.Combine(pc.Root, "drift"), "");
@@ -127,7 +127,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J6_InstallAndServiceRefusals()
+    public void InstallAndServiceRefusals()
     {
         using var pc = new StandInMachine();
         Assert.Equal(11, pc.Configure("--no-install-client"));
@@ -145,7 +145,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J7_NonAdministratorIsRefusedUnattendedAndOtherwiseRelaunched()
+    public void NonAdministratorIsRefusedUnattendedAndOtherwiseRelaunched()
     {
         using var pc = new StandInMachine();
         // The program, copied where the unprivileged user can reach it wherever the tests were built.
@@ -164,7 +164,7 @@ public class JobTests
         ExitCodeOf("runuser", ["-u", "nobody", "--", Path.Combine(pc.Root, "ELTEVEX.RemoteSupport"), "configure", .. options]);
 
     [Fact]
-    public void J9_ShowIdPrintsLiveIdThenCachedOne()
+    public void ShowIdPrintsLiveIdThenCachedOne()
     {
         using var pc = new StandInMachine();
         pc.InstallClient();
