@@ -38,8 +38,7 @@ internal static class SessionProbe
 
             // The name is given without the .exe extension, and each Process is disposed right
             // after its id is read.
-            var rustdesks = Process.GetProcessesByName("rustdesk");
-            foreach (var p in rustdesks)
+            foreach (var p in Process.GetProcessesByName("rustdesk"))
             {
                 using (p)
                 {
